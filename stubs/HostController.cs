@@ -12,17 +12,7 @@ using Interfaces.Applications.Objects;
 
 namespace HostStandIn
 {
-    public class ControllerStatus : IStatus
-    {
-        public ControllerStatus(eStatus status, string message = null)
-        {
-            Status = status;
-            Message = message;
-        }
-
-        public eStatus Status { get; }
-        public string Message { get; }
-    }
+    public record ControllerStatus(eStatus Status, string Message = null) : IStatus;
 
     public class Bundle : IBundle
     {
@@ -45,10 +35,7 @@ namespace HostStandIn
     {
     }
 
-    public class BundleValidation : IBundleValidation
-    {
-        public bool BundleIsValid { get; set; }
-    }
+    public record BundleValidation(bool BundleIsValid) : IBundleValidation;
 
     /// <summary>Copies every package file into one folder on a background thread.</summary>
     public class DownloadManager : IDownloadManager
@@ -94,7 +81,7 @@ namespace HostStandIn
             foreach (Bundle bundle in lstBundles)
             {
                 created.Bundles.Add(bundle);
-                dicValidationResults[bundle] = new BundleValidation { BundleIsValid = bundle.Packages.Count > 0 };
+                dicValidationResults[bundle] = new BundleValidation(bundle.Packages.Count > 0);
             }
             repository = created;
             return new ControllerStatus(eStatus.Success);

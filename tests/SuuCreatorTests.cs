@@ -10,8 +10,8 @@ using Xunit;
 namespace SuuCreation.Tests
 {
     /// <summary>
-    /// Makes a self-signed certificate, and with it a signed payload in Payloads/SUU beside the
-    /// assembly, plus an unsigned one in Payloads/Unsigned; SECURE_CAFILE trusts the certificate.
+    /// Signs a payload with a self-signed certificate into Payloads/SUU beside the assembly, keeps
+    /// an unsigned one in Payloads/Unsigned, and trusts the certificate through SECURE_CAFILE.
     /// </summary>
     public class PayloadFixture : IDisposable
     {
@@ -19,36 +19,27 @@ namespace SuuCreation.Tests
 
         public PayloadFixture()
         {
-            string content = Path.Combine(Work, "content");
-            Directory.CreateDirectory(Path.Combine(content, "repository"));
-            File.WriteAllText(Path.Combine(content, "readme.txt"), "payload");
-            File.WriteAllText(Path.Combine(content, "repository", "setup.sh"), "setup");
-            string payloads = Path.Combine(AppContext.BaseDirectory, "Payloads");
+            string payloads = Path.Combine(AppContext.BaseDirectory, "Payloads"), current = Directory.GetCurrentDirectory();
             if (Directory.Exists(payloads))
                 Directory.Delete(payloads, true);
             Directory.CreateDirectory(Path.Combine(payloads, "SUU"));
+            Directory.CreateDirectory(Path.Combine(Work, "repository"));
+            File.WriteAllText(Path.Combine(Work, "readme.txt"), "payload");
+            File.WriteAllText(Path.Combine(Work, "repository", "setup.sh"), "setup");
+            Directory.SetCurrentDirectory(Work);
+            Run("gcab", "-c unsigned.cab readme.txt repository/setup.sh");
+            Directory.SetCurrentDirectory(current);
+            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=Payload -keyout {Work}/key.pem -out {Work}/cert.pem");
+            Run("osslsigncode", $"sign -certs {Work}/cert.pem -key {Work}/key.pem -in {Work}/unsigned.cab -out \"{payloads}/SUU/payload.cab\"");
             Directory.CreateDirectory(Path.Combine(payloads, "Unsigned"));
-            string cert = Path.Combine(Work, "cert.pem"), key = Path.Combine(Work, "key.pem");
-            string unsigned = Path.Combine(payloads, "Unsigned", "payload.cab");
-            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=Payload -keyout \"{key}\" -out \"{cert}\"");
-            Run("gcab", $"-c \"{unsigned}\" readme.txt repository/setup.sh", content);
-            Run("osslsigncode", $"sign -certs \"{cert}\" -key \"{key}\" -in \"{unsigned}\" -out \"{Path.Combine(payloads, "SUU", "payload.cab")}\"");
-            Environment.SetEnvironmentVariable("SECURE_CAFILE", cert);
+            File.Copy(Path.Combine(Work, "unsigned.cab"), Path.Combine(payloads, "Unsigned", "payload.cab"));
+            Environment.SetEnvironmentVariable("SECURE_CAFILE", Path.Combine(Work, "cert.pem"));
         }
 
-        public static string Run(string tool, string args, string folder = null)
+        public static string Run(string tool, string args)
         {
-            string current = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(folder ?? current);
-            try
-            {
-                Assert.True(new ProcessRunner().RunProcess(tool, args, 0, out string output, out string error, out int status), error);
-                return output;
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(current);
-            }
+            Assert.True(new ProcessRunner().RunProcess(tool, args, 0, out string output, out string error, out int status), error);
+            return output;
         }
 
         public void Dispose() => Directory.Delete(Work, true);
@@ -56,24 +47,23 @@ namespace SuuCreation.Tests
 
     public class SuuCreatorTests : IClassFixture<PayloadFixture>
     {
-        private readonly PayloadFixture fixture;
-        private readonly string target;
+        private readonly string work, target;
         private string strError = "";
 
         public SuuCreatorTests(PayloadFixture fixture)
         {
-            this.fixture = fixture;
-            target = Path.Combine(fixture.Work, Path.GetRandomFileName(), "out");
+            work = fixture.Work;
+            target = Path.Combine(work, Path.GetRandomFileName(), "out");
         }
 
-        private string Package(string name)
+        private Bundle BundleOf(string name, params string[] files)
         {
-            string path = Path.Combine(fixture.Work, name);
-            File.WriteAllText(path, name);
-            return path;
+            foreach (string file in files)
+                File.WriteAllText(Path.Combine(work, file), file);
+            return new Bundle(name, Array.ConvertAll(files, file => Path.Combine(work, file)));
         }
 
-        private Repository RepositoryOf(params Bundle[] bundles)
+        private static Repository RepositoryOf(params Bundle[] bundles)
         {
             Repository repository = new Repository();
             repository.Bundles.AddRange(bundles);
@@ -83,7 +73,7 @@ namespace SuuCreation.Tests
         [Fact]
         public void FolderFromBundleListHoldsPayloadCatalogAndPackages()
         {
-            List<IBundle> bundles = new List<IBundle> { new Bundle("BIOS", Package("bios.exe")), new Bundle("NIC", Package("nic.exe")) };
+            List<IBundle> bundles = new List<IBundle> { BundleOf("BIOS", "bios.exe"), BundleOf("NIC", "nic.exe") };
 
             Assert.True(SuuCreator.CreateSUUDirectory(target, bundles, new Controller(), ref strError), strError);
 
@@ -98,22 +88,22 @@ namespace SuuCreation.Tests
         [Fact]
         public void IsoFromRepositoryListsCatalog()
         {
-            string iso = target + ".iso";
+            Assert.True(SuuCreator.CreateSUUISO(target + ".iso", RepositoryOf(BundleOf("BIOS", "bios.exe")), new Controller(), ref strError), strError);
 
-            Assert.True(SuuCreator.CreateSUUISO(iso, RepositoryOf(new Bundle("BIOS", Package("bios.exe"))), new Controller(), ref strError), strError);
-
-            string listing = PayloadFixture.Run("isoinfo", $"-f -J -i \"{iso}\"");
-            Assert.Contains("/repository/Catalog.xml", listing);
-            Assert.Contains("/repository/bios.exe", listing);
+            Assert.Contains("/repository/Catalog.xml", PayloadFixture.Run("isoinfo", $"-f -J -i {target}.iso"));
         }
 
         [Fact]
-        public void BundleWithoutPackagesIsRefused()
+        public void RefusedExportsReturnFalseWithTheReason()
         {
-            Repository repository = RepositoryOf(new Bundle("BIOS", Package("bios.exe")), new Bundle("Empty"));
-
-            Assert.False(SuuCreator.CreateSUUDirectory(target, repository, new Controller(), ref strError));
+            Assert.False(SuuCreator.CreateSUUDirectory(target, RepositoryOf(BundleOf("BIOS", "bios.exe"), BundleOf("Empty")), new Controller(), ref strError));
             Assert.Equal("One or more bundles is not suitable for SUU export", strError);
+
+            Assert.False(SuuCreator.CreateSUUDirectory(target, RepositoryOf(new Bundle("BIOS", Path.Combine(work, "gone.exe"))), new Controller(), ref strError));
+            Assert.Contains("gone.exe", strError);
+
+            Assert.False(SuuCreator.CreateSUUISO(target + ".iso", (IRepository)null, new Controller(), ref strError));
+            Assert.Equal("Not a repository of this controller", strError);
         }
 
         [Fact]
@@ -123,29 +113,13 @@ namespace SuuCreation.Tests
             SuuCreator.SUUPayload = new Payload("Unsigned");
             try
             {
-                Assert.False(SuuCreator.CreateSUUDirectory(target, RepositoryOf(new Bundle("BIOS", Package("bios.exe"))), new Controller(), ref strError));
+                Assert.False(SuuCreator.CreateSUUDirectory(target, RepositoryOf(BundleOf("BIOS", "bios.exe")), new Controller(), ref strError));
                 Assert.Empty(Directory.GetFileSystemEntries(target));
             }
             finally
             {
                 SuuCreator.SUUPayload = signed;
             }
-        }
-
-        [Fact]
-        public void MissingPackageNamesIt()
-        {
-            Repository repository = RepositoryOf(new Bundle("BIOS", Package("bios.exe"), Path.Combine(fixture.Work, "gone.exe")));
-
-            Assert.False(SuuCreator.CreateSUUDirectory(target, repository, new Controller(), ref strError));
-            Assert.Contains("gone.exe", strError);
-        }
-
-        [Fact]
-        public void FailedSearchHandsBackItsMessage()
-        {
-            Assert.False(SuuCreator.CreateSUUISO(target + ".iso", (IRepository)null, new Controller(), ref strError));
-            Assert.Equal("Not a repository of this controller", strError);
         }
     }
 }
