@@ -16,7 +16,7 @@ namespace DellSecurityManager
                 strCaFile = "/etc/ssl/certs/ca-certificates.crt";
             string strArgs = "verify -CAfile \"" + strCaFile + "\" -in \"" + strPath + "\"";
             return new ProcessRunner().RunProcess(
-                "osslsigncode", strArgs, 0, out string strOutput, out string strError, out int intExitStatus);
+                "osslsigncode", strArgs, 0, out _, out _, out _);
         }
     }
 }

@@ -33,7 +33,7 @@ namespace Utilities.PDK
         {
             string strArgs = "-x -C \"" + strFolder + "\" \"" + strCab + "\"";
             return new ProcessRunner().RunProcess(
-                "gcab", strArgs, 0, out string strOutput, out string strError, out int intExitStatus);
+                "gcab", strArgs, 0, out _, out _, out _);
         }
     }
 }

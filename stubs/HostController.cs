@@ -71,6 +71,9 @@ namespace HostStandIn
 
     public class Controller : IController
     {
+        private static readonly IStatus NotARepositoryOfThisController =
+            new ControllerStatus(eStatus.Failure, "Not a repository of this controller");
+
         public IStatus CreateSUURepository(
             List<IBundle> lstBundles,
             ref IRepository repository,
@@ -94,7 +97,7 @@ namespace HostStandIn
         {
             downloadManager = null;
             if (!(repository is Repository stored))
-                return new ControllerStatus(eStatus.Failure, "Not a repository of this controller");
+                return NotARepositoryOfThisController;
             string folder = Path.GetDirectoryName(Path.GetFullPath(strSaveLocation));
             Directory.CreateDirectory(folder);
             new XElement("Catalog", stored.Bundles.Select(bundle =>
@@ -116,7 +119,7 @@ namespace HostStandIn
         {
             lstBundles = null;
             if (!(repository is Repository stored))
-                return new ControllerStatus(eStatus.Failure, "Not a repository of this controller");
+                return NotARepositoryOfThisController;
             lstBundles = stored.Bundles.Cast<IBundle>().ToList();
             return new ControllerStatus(eStatus.Success);
         }
