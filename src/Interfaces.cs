@@ -42,9 +42,7 @@ namespace Interfaces.Applications.Objects
 
 namespace Interfaces.Applications
 {
-    /// <summary>
-    /// The host application's controller, handed in by the caller of the library.
-    /// </summary>
+    /// <summary>The host application's controller, handed in by the library's caller.</summary>
     public interface IController
     {
         IStatus CreateSUURepository(

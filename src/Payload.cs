@@ -27,10 +27,7 @@ namespace PluginPayload
             DirectoryInfo folder = new DirectoryInfo(Path.Combine(strAppLocation, "Payloads", strName));
             if (!folder.Exists)
                 return null;
-            return folder.GetFiles("*.cab")
-                .OrderByDescending(file => file.LastWriteTimeUtc)
-                .Select(file => file.FullName)
-                .FirstOrDefault();
+            return folder.GetFiles("*.cab").OrderByDescending(file => file.LastWriteTimeUtc).FirstOrDefault()?.FullName;
         }
     }
 }
