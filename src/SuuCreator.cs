@@ -87,6 +87,13 @@ namespace SuuCreation
                 }
             }
 
+            // A last download that fails can end the wait before the loop reads its message.
+            string strLastError = downloadManager.GetLastErrorMessage();
+            if (isSuccessful && !string.IsNullOrEmpty(strLastError))
+            {
+                strError = strLastError;
+                isSuccessful = false;
+            }
             return isSuccessful;
         }
 

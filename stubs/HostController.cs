@@ -56,8 +56,8 @@ namespace HostStandIn
                     }
                     catch (Exception e)
                     {
+                        // A failed copy still counts as finished.
                         strLastError = "Could not download " + package + ": " + e.Message;
-                        return;
                     }
                     Interlocked.Increment(ref intCurrent);
                 }

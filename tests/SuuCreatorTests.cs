@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using HostStandIn;
+using Interfaces.Applications;
 using Interfaces.Applications.Objects;
 using PluginPayload;
 using ProcessThreads;
@@ -70,6 +72,17 @@ namespace SuuCreation.Tests
             return repository;
         }
 
+        private class DownloadedController : Controller, IController
+        {
+            IStatus IController.SaveAsFlattenedRepository(string strSaveLocation, ref IRepository repository, out IDownloadManager downloadManager)
+            {
+                IStatus status = SaveAsFlattenedRepository(strSaveLocation, ref repository, out downloadManager);
+                while (downloadManager.CurrentDownloads < downloadManager.TotalDownloads)
+                    Thread.Sleep(10);
+                return status;
+            }
+        }
+
         [Fact]
         public void FolderFromBundleListHoldsPayloadCatalogAndPackages()
         {
@@ -101,6 +114,9 @@ namespace SuuCreation.Tests
 
             Assert.False(SuuCreator.CreateSUUDirectory(target, RepositoryOf(new Bundle("BIOS", Path.Combine(work, "gone.exe"))), new Controller(), ref strError));
             Assert.Contains("gone.exe", strError);
+
+            Assert.False(SuuCreator.CreateSUUDirectory(target, RepositoryOf(new Bundle("BIOS", Path.Combine(work, "lost.exe"))), new DownloadedController(), ref strError));
+            Assert.Contains("lost.exe", strError);
 
             Assert.False(SuuCreator.CreateSUUISO(target + ".iso", (IRepository)null, new Controller(), ref strError));
             Assert.Equal("Not a repository of this controller", strError);
