@@ -26,9 +26,9 @@ namespace SuuCreation
             IRepository createdSUURepository = null;
             // The controller builds a repository from the bundles and also returns per-bundle
             // validation results. Export continues only when every bundle validates.
-            IStatus Istateus = controller.CreateSUURepository(lstBundles, ref createdSUURepository, out dicValidationResults);
+            IStatus iStatus = controller.CreateSUURepository(lstBundles, ref createdSUURepository, out dicValidationResults);
 
-            if (Istateus.Status == eStatus.Success)
+            if (iStatus.Status == eStatus.Success)
             {
                 if (AreAllBundlesValidForSUUExport(dicValidationResults))
                 {
@@ -47,12 +47,12 @@ namespace SuuCreation
                     // The flattened catalog is saved as repository/Catalog.xml under the extracted
                     // base structure.
                     string strSaveLocation = strLocation + Path.DirectorySeparatorChar + "repository" + Path.DirectorySeparatorChar + "Catalog.xml";
-                    Istateus = controller.SaveAsFlattenedRepository(
+                    iStatus = controller.SaveAsFlattenedRepository(
                         strSaveLocation, 
                         ref createdSUURepository,
                         out downloadManager);
 
-                    if (Istateus.Status == eStatus.Success)
+                    if (iStatus.Status == eStatus.Success)
                     {
                         // Saving the catalog starts the downloads. The directory counts as
                         // complete only after all of them finish without an error message.
