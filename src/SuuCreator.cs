@@ -205,8 +205,7 @@ namespace SuuCreation
 
             if (isSuccessful)
             {
-                string isoDirPath = strDirTemp;
-                isSuccessful = MakeISOAtLocation(isoDirPath, strTarget);
+                isSuccessful = MakeISOAtLocation(strDirTemp, strTarget);
 
             }
             return isSuccessful;
